@@ -365,7 +365,7 @@ namespace EVMETOR
                         // {0,2:X} right-aligns each byte in a two-character field padded with a
                         // space. For example, 0x0A becomes " A", and the Replace below turns it
                         // into "0A".
-                        macAddress = string.Format("{0,2:X}{1,2:X}{2,2:X}{3,2:X}{4,2:X}{5,2:X}",
+                        macAddress += string.Format("{0,2:X}{1,2:X}{2,2:X}{3,2:X}{4,2:X}{5,2:X}",
                             adapter.adapt.adapter_address[0],
                             adapter.adapt.adapter_address[1],
                             adapter.adapt.adapter_address[2],
@@ -497,12 +497,15 @@ namespace EVMETOR
                 orderStatus = "03";
                 iRes = 1;
             }
-            if (HttpWResp != null)
+            finally
             {
-                HttpWResp.Close();
+                if (HttpWResp != null)
+                {
+                    HttpWResp.Close();
+                }
+                //取消连接
+                HttpWReq.Abort();
             }
-            //取消连接
-            HttpWReq.Abort();
             return iRes;
         }
         //通过银行mis接口进行交易服务(消费、退货)
@@ -597,6 +600,11 @@ namespace EVMETOR
                 HttpWResp = (HttpWebResponse)ex.Response;
                 message = ex.Message.ToString();
                 orderStatus = "03";
+                if (HttpWResp != null)
+                {
+                    HttpWResp.Close();
+                }
+                HttpWReq.Abort();
                 // A network failure on the initial request returns 1 before any status polling.
                 return 1;
             }
@@ -644,7 +652,7 @@ namespace EVMETOR
                             while (true)
                             {
                                 TimeSpan ts = DateTime.Now - cur_time;
-                                if (ts.Seconds > 10)//交易超时则退出                                                   
+                                if (ts.TotalSeconds > 10)//交易超时则退出                                                   
                                     break;
                                 jsonRetMessage = null;
                                 jsonRetDataMessage = null;
@@ -707,9 +715,15 @@ namespace EVMETOR
                         jsonRetDataMessage = (JObject)JsonConvert.DeserializeObject(jsonRetMessage["data"].ToString());
                         trpOrderId = jsonRetDataMessage["trpOrderId"].ToString();
                         int refundbankRes = int.Parse(jsonRetDataMessage["orderStatus"].ToString());
-                        // Only state 3 starts polling. Any other state on a 200 reply leaves the
-                        // switch and ends at the generic fallback below with return 0.
-                        if (refundbankRes == 3)//交易处理中
+                        // State 0 is an immediate success and only state 3 starts polling. Any other
+                        // state on a 200 reply leaves the switch and ends at the generic fallback below.
+                        if (refundbankRes == 0)
+                        {
+                            message = "退款成功";
+                            orderStatus = "02";
+                            return 0;
+                        }
+                        else if (refundbankRes == 3)//交易处理中
                         {
                             //间隔3秒进行4次查询，每次都是查询
                             for (int i = 0; i < 4; i++)
@@ -758,7 +772,7 @@ namespace EVMETOR
                         orderStatus = "03";
                         return 0;
                     }
-                    // This line is reached only for a 200 refund reply whose state is not 3.
+                    // This line is reached only for a 200 refund reply whose state is neither 0 nor 3.
                     break;
             }
             message = "其他异常";

@@ -66,13 +66,16 @@ public class BankPayTests
     }
 
     [Fact]
-    public void GetMacAddressByNetBios_GivesOneOfThisMachinesAdapters()
+    public void GetMacAddressByNetBios_GivesEveryAdapterOfThisMachine()
     {
         string mac = evsarelBankPay.GetMacAddressByNetBios();
-        Assert.Matches("^JALVINO7[0-9A-F]{12}$", mac);
+        Assert.StartsWith("JALVINO7", mac);
+        // Each interface with a 6-byte address that is not loopback (flag 0x8), in any order.
         var addresses = Directory.GetDirectories("/sys/class/net")
+            .Where(dir => File.ReadAllText(Path.Combine(dir, "addr_len")).Trim() == "6"
+                && (Convert.ToInt32(File.ReadAllText(Path.Combine(dir, "flags")).Trim(), 16) & 8) == 0)
             .Select(dir => File.ReadAllText(Path.Combine(dir, "address")).Trim().Replace(":", "").ToUpperInvariant());
-        Assert.Contains(mac.Substring(8), addresses);
+        Assert.Equal(addresses.OrderBy(a => a), mac.Substring(8).Split(':').OrderBy(a => a));
     }
 
     [Fact]
