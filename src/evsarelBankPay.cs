@@ -600,20 +600,18 @@ namespace EVMETOR
                 HttpWResp = (HttpWebResponse)ex.Response;
                 message = ex.Message.ToString();
                 orderStatus = "03";
+                // A network failure on the initial request returns 1 before any status polling.
+                return 1;
+            }
+            finally
+            {
                 if (HttpWResp != null)
                 {
                     HttpWResp.Close();
                 }
+                //取消连接
                 HttpWReq.Abort();
-                // A network failure on the initial request returns 1 before any status polling.
-                return 1;
             }
-            if (HttpWResp != null)
-            {
-                HttpWResp.Close();
-            }
-            //取消连接
-            HttpWReq.Abort();
             #endregion
 
             #region 解析交易返回数据
