@@ -299,9 +299,8 @@ namespace EVMETOR
             {
                 string macAddress = "";
                 NCB Ncb = new NCB();
-                // 0x37 is NCBCONST.NCBENUM. It fills the buffer with the count of LANA numbers
-                // followed by the numbers.
-                Ncb.ncb_command = 0x37;
+                // NCBENUM fills the buffer with the count of LANA numbers followed by the numbers.
+                Ncb.ncb_command = (byte)NCBCONST.NCBENUM;
 
                 // The buffer is sized to the marshaled LANA_ENUM: 1 count byte + 254 entries = 255
                 // bytes.
@@ -324,9 +323,9 @@ namespace EVMETOR
                 for (int i = 0; i < lenum.length; i++)
                 {
 
-                    // 0x32 is NCBRESET. Each LANA is reset before its status query, and one failed
-                    // reset aborts the whole lookup.
-                    Ncb.ncb_command = 0x32;
+                    // Each LANA is reset before its status query, and one failed reset aborts the
+                    // whole lookup.
+                    Ncb.ncb_command = (byte)NCBCONST.NCBRESET;
                     Ncb.ncb_lana_num = lenum.lana[i];
 
                     uRet = Win32API.Netbios(ref Ncb);
@@ -335,8 +334,8 @@ namespace EVMETOR
                         return "";
                     }
 
-                    // 0x33 is NCBASTAT, the adapter status query.
-                    Ncb.ncb_command = 0x33;
+                    // NCBASTAT is the adapter status query.
+                    Ncb.ncb_command = (byte)NCBCONST.NCBASTAT;
                     Ncb.ncb_lana_num = lenum.lana[i];
                     // A new NCB leaves the array null. It is allocated once at the 16-byte size
                     // the marshaler expects and then reused across adapters.
