@@ -227,12 +227,12 @@ namespace EVMETOR
             //转换输入参数的编码类型，获取bytep[]数组
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
             JObject jsonPayLoad = new JObject();
-            bool bFalg = false;
+            bool bFlag = false;
             JObject cmdMessage = new JObject();
             cmdMessage.Add("payOrderNo", orderno);
             cmdMessage.Add("queryFlag", "2");
-            string Xml = JsonConvert.SerializeObject(cmdMessage);
-            byte[] data = encoding.GetBytes(Xml);
+            string jsonText = JsonConvert.SerializeObject(cmdMessage);
+            byte[] data = encoding.GetBytes(jsonText);
 
             // 在以下使用这个类来使用.NET框架中的Http协议
 
@@ -267,7 +267,7 @@ namespace EVMETOR
                 StreamReader sr = new StreamReader(HttpWResp.GetResponseStream(), Encoding.UTF8);
                 //***返回数据的具体内容***
                 strResult = sr.ReadToEnd();
-                bFalg = true;
+                bFlag = true;
             }
             catch (WebException ex)
             {
@@ -275,7 +275,7 @@ namespace EVMETOR
                 HttpWResp = (HttpWebResponse)ex.Response;
                 // This text is an error message, not JSON.
                 strResult = ex.Message.ToString();
-                bFalg = false;
+                bFlag = false;
             }
             if (HttpWResp != null)
             {
@@ -285,7 +285,7 @@ namespace EVMETOR
             }
             //取消连接
             HttpWReq.Abort();
-            return bFalg;
+            return bFlag;
         }
         #endregion
         //获取mac地址编码
@@ -304,10 +304,10 @@ namespace EVMETOR
 
                 // The buffer is sized to the marshaled LANA_ENUM: 1 count byte + 254 entries = 255
                 // bytes.
-                int uRetCode = Marshal.SizeOf(typeof(LANA_ENUM));
+                int bufferSize = Marshal.SizeOf(typeof(LANA_ENUM));
 
-                Ncb.ncb_buffer = Marshal.AllocHGlobal(uRetCode);
-                Ncb.ncb_length = (ushort)uRetCode;
+                Ncb.ncb_buffer = Marshal.AllocHGlobal(bufferSize);
+                Ncb.ncb_length = (ushort)bufferSize;
                 char uRet = Win32API.Netbios(ref Ncb);
 
                 LANA_ENUM lenum = (LANA_ENUM)Marshal.PtrToStructure(Ncb.ncb_buffer, typeof(LANA_ENUM));
@@ -346,10 +346,10 @@ namespace EVMETOR
                     // The buffer holds the adapter status head plus 30 name entries of 18 bytes
                     // each (16 + 1 + 1). That is 60 + 30 × 18 = 600 bytes, which fits the ushort
                     // length.
-                    uRetCode = Marshal.SizeOf(typeof(ADAPTER_STATUS)) + Marshal.SizeOf(typeof(NAME_BUFFER)) * ((int)NCBCONST.NUM_NAMEBUF);
+                    bufferSize = Marshal.SizeOf(typeof(ADAPTER_STATUS)) + Marshal.SizeOf(typeof(NAME_BUFFER)) * ((int)NCBCONST.NUM_NAMEBUF);
 
-                    Ncb.ncb_buffer = Marshal.AllocHGlobal(uRetCode);
-                    Ncb.ncb_length = (ushort)uRetCode;
+                    Ncb.ncb_buffer = Marshal.AllocHGlobal(bufferSize);
+                    Ncb.ncb_length = (ushort)bufferSize;
                     uRet = Win32API.Netbios(ref Ncb);
 
                     ASTAT adapter = new ASTAT();
@@ -413,8 +413,8 @@ namespace EVMETOR
             JObject cmdMessage = new JObject();
             cmdMessage.Add("payOrderNo", orderno);
             cmdMessage.Add("queryFlag", "2");
-            string Xml = JsonConvert.SerializeObject(cmdMessage);
-            byte[] data = encoding.GetBytes(Xml);
+            string jsonText = JsonConvert.SerializeObject(cmdMessage);
+            byte[] data = encoding.GetBytes(jsonText);
 
             // 在以下使用这个类来使用.NET框架中的Http协议
 
@@ -445,19 +445,19 @@ namespace EVMETOR
                 strResult = sr.ReadToEnd();
 
                 int responseCode;
-                JObject ht1 = null;
-                JObject ht2 = null;
+                JObject jsonRetMessage = null;
+                JObject jsonRetDataMessage = null;
 
                 //返回的json串数据
-                ht1 = (JObject)JsonConvert.DeserializeObject(strResult);
+                jsonRetMessage = (JObject)JsonConvert.DeserializeObject(strResult);
                 // int.Parse throws when "code" is missing or not an integer.
-                responseCode = int.Parse(ht1["code"].ToString());
+                responseCode = int.Parse(jsonRetMessage["code"].ToString());
                 if (responseCode == 200)
                 {
                     // "data" is re-parsed from its text form. This works whether the server sends
                     // it as a nested object or as a JSON string.
-                    ht2 = (JObject)JsonConvert.DeserializeObject(ht1["data"].ToString());
-                    int scanPayState = int.Parse(ht2["orderStatus"].ToString());
+                    jsonRetDataMessage = (JObject)JsonConvert.DeserializeObject(jsonRetMessage["data"].ToString());
+                    int scanPayState = int.Parse(jsonRetDataMessage["orderStatus"].ToString());
                     // State 0 maps to "02". State 1 and every other state both map to "03", and
                     // only the message tells them apart.
                     if (scanPayState == 0)
@@ -481,7 +481,7 @@ namespace EVMETOR
                 }
                 else
                 {
-                    message = "查询异常:" + ht1["message"].ToString();
+                    message = "查询异常:" + jsonRetMessage["message"].ToString();
                     orderStatus = "03";
                     // A non-200 reply still returns 0. The server's message is carried in message.
                     iRes = 0;
@@ -562,8 +562,8 @@ namespace EVMETOR
                 Url = serverAddress + "/report/ReportPayController/toRefund";
                 para.Add("originalOrderNum", szOrderID);//原订单编号--退款时用
             }
-            string Xml = JsonConvert.SerializeObject(para);
-            byte[] data = encoding.GetBytes(Xml);
+            string jsonText = JsonConvert.SerializeObject(para);
+            byte[] data = encoding.GetBytes(jsonText);
             #endregion
 
             #region 向服务器提交请求
