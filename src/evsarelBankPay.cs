@@ -5,8 +5,6 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Runtime.InteropServices;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 
 namespace EVMETOR
@@ -226,7 +224,6 @@ namespace EVMETOR
 
             //转换输入参数的编码类型，获取bytep[]数组
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            JObject jsonPayLoad = new JObject();
             bool bFlag = false;
             JObject cmdMessage = new JObject();
             cmdMessage.Add("payOrderNo", orderno);
@@ -274,7 +271,7 @@ namespace EVMETOR
                 //错误回应
                 HttpWResp = (HttpWebResponse)ex.Response;
                 // This text is an error message, not JSON.
-                strResult = ex.Message.ToString();
+                strResult = ex.Message;
                 bFlag = false;
             }
             if (HttpWResp != null)
@@ -403,7 +400,6 @@ namespace EVMETOR
             string Url = serverAddress+"/report/ReportPayController/findByOrderNumber";
             //转换输入参数的编码类型，获取bytep[]数组
             encoding = new System.Text.UTF8Encoding();
-            JObject jsonPayLoad = new JObject();
             int iRes = 0;
             string strResult = null;
             orderStatus = "";
@@ -491,8 +487,8 @@ namespace EVMETOR
             {
                 //错误回应
                 HttpWResp = (HttpWebResponse)ex.Response;
-                strResult = ex.Message.ToString();
-                message = "网络异常:" + ex.Message.ToString();
+                strResult = ex.Message;
+                message = "网络异常:" + ex.Message;
                 orderStatus = "03";
                 iRes = 1;
             }
@@ -597,7 +593,7 @@ namespace EVMETOR
             {
                 //错误回应
                 HttpWResp = (HttpWebResponse)ex.Response;
-                message = ex.Message.ToString();
+                message = ex.Message;
                 orderStatus = "03";
                 // A network failure on the initial request returns 1 before any status polling.
                 return 1;
@@ -654,11 +650,9 @@ namespace EVMETOR
                                 jsonRetMessage = null;
                                 jsonRetDataMessage = null;
                                 responseStringII = null;
-                                int scanpayRes = 1;
                                 // When the query fails, responseStringII holds an exception
                                 // message. It is skipped, and the loop sleeps and retries.
-                                scanpayRes = ((scanPay_CheckII(trpOrderId, out responseStringII)) == true) ? 0 : 1;
-                                if (scanpayRes == 0)
+                                if (scanPay_CheckII(trpOrderId, out responseStringII))
                                 {
 
                                     jsonRetMessage = (JObject)JsonConvert.DeserializeObject(responseStringII);
@@ -730,8 +724,7 @@ namespace EVMETOR
                                 System.Threading.Thread.Sleep(3000);
                                 int scanPayState;
                                 // A failed query skips parsing and moves to the next attempt.
-                                int refundbankRes1 = (scanPay_CheckII(trpOrderId, out responseString)) == true ? 0 : 1;
-                                if (refundbankRes1 == 0)
+                                if (scanPay_CheckII(trpOrderId, out responseString))
                                 {
                                     jsonRetMessage = null;
                                     jsonRetDataMessage = null;
