@@ -274,14 +274,17 @@ namespace EVMETOR
                 strResult = ex.Message;
                 bFlag = false;
             }
-            if (HttpWResp != null)
+            finally
             {
-                // An error response carried by the WebException is closed here too, releasing its
-                // connection.
-                HttpWResp.Close();
+                if (HttpWResp != null)
+                {
+                    // An error response carried by the WebException is closed here too, releasing its
+                    // connection.
+                    HttpWResp.Close();
+                }
+                //取消连接
+                HttpWReq.Abort();
             }
-            //取消连接
-            HttpWReq.Abort();
             return bFlag;
         }
         #endregion
